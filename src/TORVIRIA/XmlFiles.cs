@@ -7,19 +7,22 @@ namespace TORVIRIA;
 public static class XmlFiles
 {
     // Each subscriber in record order, followed by its dependents in record order.
-    public static List<List<HcRecord>> Families(HcProject project) =>
-        project.Records.Where(x => x.Status == "S")
-            .Select(s => new[] { s }.Concat(project.Records.Where(d => d.Status == "D" && d.ParentNumber.Equals(s.Number, StringComparison.OrdinalIgnoreCase))).ToList())
-            .ToList();
+    public static List<List<HcRecord>> Families(HcProject project)
+    {
+        var dependents = project.Records.Where(d => d.Status == "D").ToLookup(d => d.ParentNumber, StringComparer.OrdinalIgnoreCase);
+        return project.Records.Where(x => x.Status == "S").Select(s => new[] { s }.Concat(dependents[s.Number]).ToList()).ToList();
+    }
 
     // Writes the MA 1099-HC filing XML, at most `limit` people per file (0: one file); families stay whole.
     public static List<string> Export(HcProject project, string folder, int limit)
     {
         var batches = new List<List<List<HcRecord>>>();
+        var people = 0;
         foreach (var family in Families(project))
         {
-            if (batches.Count == 0 || limit > 0 && batches[^1].Sum(f => f.Count) + family.Count > limit && batches[^1].Count > 0) batches.Add(new());
+            if (batches.Count == 0 || limit > 0 && people + family.Count > limit) { batches.Add(new()); people = 0; }
             batches[^1].Add(family);
+            people += family.Count;
         }
         var fid = new string(project.CompanyEin.Where(char.IsDigit).ToArray());
         var files = new List<string>();
