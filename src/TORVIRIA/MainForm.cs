@@ -545,7 +545,7 @@ public sealed class MainForm : Form
 
     private void Printer_PrintPage(object? sender, PrintPageEventArgs e)
     {
-        e.Graphics!.PageUnit = GraphicsUnit.Pixel;
+        e.Graphics!.PageUnit = GraphicsUnit.Display;
         e.Graphics.TranslateTransform(-e.PageSettings.HardMarginX, -e.PageSettings.HardMarginY);
         var slice = _printPageNumber / 2;
         if (slice >= _printSlices.Count) { e.HasMorePages = false; return; }

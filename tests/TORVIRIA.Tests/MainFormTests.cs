@@ -1,4 +1,6 @@
+using System.Drawing.Printing;
 using System.Text.Json;
+using System.Windows.Forms;
 using TORVIRIA;
 using Xunit;
 
@@ -59,6 +61,30 @@ public class MainFormTests
         Assert.Equal((0.25, -1.0), (snap.GetProperty("printOffsets").GetProperty("ReturnX").GetDouble(), snap.GetProperty("printOffsets").GetProperty("RecipientY").GetDouble()));
         Assert.Contains("between -1 and +1", Call(new { cmd = "setPrintOptions", printLayout = "bi", printOffsets = new { ReturnY = 1.5 } }, false).GetString());
         Assert.Equal(0.0, Call(new { cmd = "setPrintOptions", printLayout = "tri" }).GetProperty("printOffsets").GetProperty("ReturnX").GetDouble());
+    }
+
+    [Fact]
+    public void PreviewedStatementsPrintAcrossTheLetterPage()
+    {
+        EnterFamily("S1");
+        Call(new { cmd = "setReturnAddress", returnName = "Acme Mail", returnAddress1 = "9 Elm", returnCity = "Salem", returnState = "MA", returnZip = "01970" });
+        var file = Path.GetTempFileName();
+        using var timer = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<PrintPreviewDialog>().FirstOrDefault() is not { } dialog) return;
+            timer.Stop();
+            dialog.Document.PrinterSettings.PrintToFile = true;
+            dialog.Document.PrinterSettings.PrintFileName = file;
+            dialog.Document.PrintController = new StandardPrintController();
+            dialog.Document.Print();
+            dialog.Close();
+        };
+        Call(new { cmd = "preview" });
+        // The form's boxes end 8 inches across the page: 576 points in the printed PostScript.
+        var pages = File.ReadAllLines(file).Where(l => l.StartsWith("%%PageBoundingBox:")).ToList();
+        Assert.Equal(2, pages.Count);
+        Assert.InRange(int.Parse(pages[1].Split(' ')[3]), 570, 612);
     }
 
     [Fact]
