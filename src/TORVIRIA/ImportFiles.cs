@@ -27,13 +27,13 @@ public static class ImportFiles
     public static HcProject ParseRows(List<string[]> rows, int year)
     {
         var project = new HcProject { TaxYear = year };
-        var normalizedRows = rows[0].Select(Norm).ToArray();
-        bool hasHeader = normalizedRows.Any(x => x is "status" or "subscriberstatus")
-                          || normalizedRows.Contains("firstname") && normalizedRows.Contains("lastname");
+        var headers = rows[0].Select(Norm).ToArray();
+        bool hasHeader = headers.Any(x => x is "status" or "subscriberstatus")
+                          || headers.Contains("firstname") && headers.Contains("lastname");
         var map = new Dictionary<string, int>();
         if (hasHeader)
-            for (var i = 0; i < normalizedRows.Length; i++)
-                if (!map.ContainsKey(normalizedRows[i])) map[normalizedRows[i]] = i;
+            for (var i = 0; i < headers.Length; i++)
+                if (!map.ContainsKey(headers[i])) map[headers[i]] = i;
         string Get(string[] cells, int legacy, params string[] aliases)
         {
             if (hasHeader)
@@ -148,14 +148,13 @@ public static class ImportFiles
         var relEntry = zip.GetEntry("xl/_rels/workbook.xml.rels");
         if (wbEntry != null && relEntry != null)
         {
-            string relId;
             using (var a = wbEntry.Open())
             using (var b = relEntry.Open())
             {
                 var wb = XDocument.Load(a);
                 var rels = XDocument.Load(b);
                 var firstSheet = wb.Descendants(ns + "sheet").FirstOrDefault();
-                relId = firstSheet?.Attribute(relNs + "id")?.Value;
+                var relId = firstSheet?.Attribute(relNs + "id")?.Value;
                 var target = rels.Descendants(rel + "Relationship")
                                  .FirstOrDefault(x => x.Attribute("Id")?.Value == relId)?
                                  .Attribute("Target")?.Value;
@@ -196,9 +195,9 @@ public static class ImportFiles
             }
 
             if (cells.Count == 0) continue;
-            var widestRow = Math.Min(cells.Keys.Max() + 1, 100);
-            var arr = Enumerable.Repeat("", widestRow).ToArray();
-            foreach (var kv in cells) if (kv.Key < widestRow) arr[kv.Key] = kv.Value;
+            var width = Math.Min(cells.Keys.Max() + 1, 100);
+            var arr = Enumerable.Repeat("", width).ToArray();
+            foreach (var kv in cells) if (kv.Key < width) arr[kv.Key] = kv.Value;
             result.Add(arr);
         }
         return result;
@@ -229,8 +228,8 @@ public static class ImportFiles
             dynamic ws = sheet;
             used = ws.UsedRange;
             dynamic ur = used;
-            int rows = Convert.ToInt32(Convert.ToInt32(ur.Rows.Count));
-            int cols = Math.Min(Convert.ToInt32(Convert.ToInt32(ur.Columns.Count)), 100);
+            int rows = Convert.ToInt32(ur.Rows.Count);
+            int cols = Math.Min(Convert.ToInt32(ur.Columns.Count), 100);
             var result = new List<string[]>();
             for (int r = 1; r <= rows; r++)
             {
@@ -254,7 +253,7 @@ public static class ImportFiles
         {
             try { if (book != null) ((dynamic)book).Close(false); } catch { }
             try { if (excel != null) ((dynamic)excel).Quit(); } catch { }
-            foreach (var obj in new[] { (object?)used, (object?)sheet, (object?)book, (object?)excel })
+            foreach (var obj in new[] { used, sheet, book, excel })
                 if (obj != null && System.Runtime.InteropServices.Marshal.IsComObject(obj))
                     try { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj); } catch { }
         }
