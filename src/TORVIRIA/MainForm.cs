@@ -243,8 +243,8 @@ public sealed class MainForm : Form
                         if (open.ShowDialog(this) != DialogResult.OK) { result = new { cancelled = true }; break; }
                         xmlPath = open.FileName;
                     }
-                    var post2 = XmlFiles.ValidateFile(xmlPath, _xsdPath);
-                    result = new { path = xmlPath, notices = post2, ok = post2.Count == 0, xsd = !string.IsNullOrEmpty(_xsdPath) };
+                    var xmlNotices = XmlFiles.ValidateFile(xmlPath, _xsdPath);
+                    result = new { path = xmlPath, notices = xmlNotices, ok = xmlNotices.Count == 0, xsd = !string.IsNullOrEmpty(_xsdPath) };
                     break;
                 case "preview":
                     SaveReturnAddressIfProvided(root);
@@ -405,9 +405,9 @@ public sealed class MainForm : Form
             var subscriber = family[0];
             var deps = family.Skip(1).ToList();
             var pageCapacity = IsBiFold ? 4 : 6;
-            var fills = Math.Max(1, (deps.Count + pageCapacity - 1) / pageCapacity);
-            for (var i = 0; i < fills; i++)
-                _printSlices.Add(new PrintSlice(subscriber, deps.Skip(i * pageCapacity).Take(pageCapacity).ToList(), i + 1, fills));
+            var parts = Math.Max(1, (deps.Count + pageCapacity - 1) / pageCapacity);
+            for (var i = 0; i < parts; i++)
+                _printSlices.Add(new PrintSlice(subscriber, deps.Skip(i * pageCapacity).Take(pageCapacity).ToList(), i + 1, parts));
         }
         if (_printSlices.Count == 0) throw new InvalidOperationException("There are no subscribers available to print.");
         _printPageNumber = 0;
@@ -547,11 +547,11 @@ public sealed class MainForm : Form
     {
         e.Graphics!.PageUnit = GraphicsUnit.Display;
         e.Graphics.TranslateTransform(-e.PageSettings.HardMarginX, -e.PageSettings.HardMarginY);
-        var slice = _printPageNumber / 2;
-        if (slice >= _printSlices.Count) { e.HasMorePages = false; return; }
-        var item = _printSlices[slice];
-        if (_printPageNumber % 2 == 0) PrintAddressSheet(item, e.Graphics);
-        else PrintFormSheet(item, e.Graphics, e.PageBounds, IsBiFold);
+        var sliceIndex = _printPageNumber / 2;
+        if (sliceIndex >= _printSlices.Count) { e.HasMorePages = false; return; }
+        var slice = _printSlices[sliceIndex];
+        if (_printPageNumber % 2 == 0) PrintAddressSheet(slice, e.Graphics);
+        else PrintFormSheet(slice, e.Graphics, e.PageBounds, IsBiFold);
         License.Current(_project.TaxYear, out var unlocked);
         if (!unlocked) DrawDemoWatermark(e.Graphics, new(0, 0, 850, IsBiFold ? 550 : 1100));
         _printPageNumber++;
